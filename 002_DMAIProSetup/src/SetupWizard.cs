@@ -574,7 +574,7 @@ namespace DMAIProSetup
                     }
                 }
             }
-            string text = EULA_TEXT;
+            string text = Pinned.EulaText;
             return text.Length > 0 ? text.Replace("\n", "\r\n") : "DMAI Pro — licence agreement: see docs\\EULA.txt in the installed folder.";
         }
 
