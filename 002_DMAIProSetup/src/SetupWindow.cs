@@ -56,10 +56,17 @@ namespace DMAIProSetup
             for (int i = 0; i < n; i++)
             {
                 show(i);
-                Application.DoEvents();
-                using (Bitmap b = new Bitmap(Width, Height))
+                Refresh();
+                for (int k = 0; k < 10; k++)
                 {
-                    DrawToBitmap(b, new Rectangle(0, 0, Width, Height));
+                    Application.DoEvents();
+                    System.Threading.Thread.Sleep(30);
+                }
+                // Taken from the screen, so the page looks exactly as it is shown.
+                using (Bitmap b = new Bitmap(Width, Height))
+                using (Graphics g = Graphics.FromImage(b))
+                {
+                    g.CopyFromScreen(Location, Point.Empty, Size);
                     b.Save(Path.Combine(folder, "page-" + i + ".png"), ImageFormat.Png);
                 }
             }
