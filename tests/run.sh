@@ -82,6 +82,10 @@ setup /S /D="$work/inst" /noopen /allowdowngrade; rc2=$?
 check "install: a downgrade is refused unless /allowdowngrade" \
   '[ $rc1 = 1 ] && [ $rc2 = 0 ] && [ "$(cat "$work/inst/version.txt")" = 1.0.0 ]'
 
+mcs -nologo -out:"$work/kit/WizardRun.exe" -r:System.Windows.Forms tests/WizardRun.cs
+title=$(cd "$work/kit" && timeout 60 xvfb-run -a mono WizardRun.exe Setup.exe "$work/wiz" 2>/dev/null)
+check "wizard: the folder page's Install runs to «DMAI Pro is ready»" '[ "$title" = "DMAI Pro is ready" ] && cmp -s "$src/app.bin" "$work/wiz/app.bin"'
+
 (cd "$work/kit" && timeout 60 xvfb-run -a mono Setup.exe /snapshot="$work/snap")
 check "/snapshot= writes the wizard's pages and the uninstall page as PNGs" \
   'for f in page-0 page-1 page-2 uninstall/page-0; do [ "$(head -c 4 "$work/snap/$f.png" | tail -c 3)" = PNG ] || exit 1; done'

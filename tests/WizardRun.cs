@@ -1,0 +1,29 @@
+// Runs Setup's wizard from the folder option page on, as /snapshot= steps through it (on Linux the first page
+// stops at its Windows 10 check): WizardRun.exe, placed beside a payload, installs into the folder given and
+// prints the title of the page it ends on.
+using System;
+using System.Reflection;
+using System.Windows.Forms;
+
+static class WizardRun
+{
+    const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+
+    static void Main(string[] args)
+    {
+        Type t = Assembly.LoadFrom(args[0]).GetType("DMAIProSetup.SetupWizard");
+        Form w = (Form)Activator.CreateInstance(t, true);
+        ((TextBox)t.GetField("dir", Any).GetValue(w)).Text = args[1];
+        ((CheckBox)t.GetField("open", Any).GetValue(w)).Checked = false;
+        w.Show();
+        t.GetMethod("NavigateTo").Invoke(w, new object[] { 2 });
+        t.GetMethod("NavigateTo").Invoke(w, new object[] { 3 });
+        Label title = (Label)t.BaseType.GetField("title", Any).GetValue(w);
+        for (int i = 0; i < 600 && title.Text.EndsWith("ing DMAI Pro"); i++)
+        {
+            Application.DoEvents();
+            System.Threading.Thread.Sleep(50);
+        }
+        Console.WriteLine(title.Text);
+    }
+}
