@@ -1,6 +1,7 @@
 // Runs Setup's wizard from the folder option page on, as /snapshot= steps through it (on Linux the first page
 // stops at its Windows 10 check): WizardRun.exe, placed beside a payload, installs into the folder given and
-// prints the title of the page it ends on.
+// prints the title of the page it ends on. "WizardRun.exe Setup.exe DIR uninstall" presses Uninstall in the
+// uninstall window instead and answers the message it ends with.
 using System;
 using System.Reflection;
 using System.Windows.Forms;
@@ -11,6 +12,27 @@ static class WizardRun
 
     static void Main(string[] args)
     {
+        if (args.Length > 2)
+        {
+            Form u = (Form)Activator.CreateInstance(Assembly.LoadFrom(args[0]).GetType("DMAIProSetup.UninstallWindow"), Any, null, new object[] { args[1] }, null);
+            u.Show();
+            // The message box that ends the uninstall is closed as soon as it shows.
+            Timer ok = new Timer { Interval = 300 };
+            ok.Tick += delegate
+            {
+                foreach (Form f in Application.OpenForms)
+                {
+                    if (f != u)
+                    {
+                        f.Close();
+                        return;
+                    }
+                }
+            };
+            ok.Start();
+            ((Button)u.GetType().BaseType.GetField("next", Any).GetValue(u)).PerformClick();
+            return;
+        }
         Type t = Assembly.LoadFrom(args[0]).GetType("DMAIProSetup.SetupWizard");
         Form w = (Form)Activator.CreateInstance(t, true);
         ((TextBox)t.GetField("dir", Any).GetValue(w)).Text = args[1];

@@ -99,5 +99,9 @@ setup /S /D="$work/keep" /noopen; mkdir -p "$work/keep/data"; echo x > "$work/ke
 (cd "$work" && mono "$work/keep/Uninstall.exe" /S)
 check "uninstall /S keeps the data folder" '[ -f "$work/keep/data/msg" ] && [ ! -e "$work/keep/app.bin" ]'
 
+setup /S /D="$work/win" /noopen; mkdir -p "$work/win/data"; echo x > "$work/win/data/msg"
+(cd "$work/kit" && timeout 60 xvfb-run -a mono WizardRun.exe Setup.exe "$work/win" uninstall)
+check "uninstall window: Uninstall removes the program and keeps the data" '[ -f "$work/win/data/msg" ] && [ ! -e "$work/win/app.bin" ]'
+
 echo "$pass passed, $fail failed"
 [ $fail = 0 ]
