@@ -107,7 +107,7 @@ namespace DMAIProSetup
                 try { inst.Run(); }
                 catch (Exception e)
                 {
-                    // Whatever was written to the log still goes into install.log, so a failed silent install can be told why.
+                    // Whatever was written to the log still goes into logs\setup.log, so a failed silent install can be told why.
                     inst.Log.AppendLine("ERROR: " + e.Message);
                     rc = 1;
                 }
