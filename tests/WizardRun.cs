@@ -1,7 +1,8 @@
 // Runs Setup's wizard from the folder option page on, as /snapshot= steps through it (on Linux the first page
 // stops at its Windows 10 check): WizardRun.exe, placed beside a payload, installs into the folder given and
 // prints the title of the page it ends on. "WizardRun.exe Setup.exe DIR uninstall" presses Uninstall in the
-// uninstall window instead and answers the message it ends with.
+// uninstall window instead and answers the message it ends with. "WizardRun.exe Setup.exe DIR cancel" runs Setup as
+// the uninstaller's TEMP copy runs (this exe stands for that copy, which Setup deletes at the end) and presses Cancel.
 using System;
 using System.Reflection;
 using System.Windows.Forms;
@@ -12,6 +13,20 @@ static class WizardRun
 
     static void Main(string[] args)
     {
+        if (args.Length > 2 && args[2] == "cancel")
+        {
+            Timer press = new Timer { Interval = 300 };
+            press.Tick += delegate
+            {
+                if (Application.OpenForms.Count == 0) return;
+                press.Stop();
+                Form f = Application.OpenForms[0];
+                ((Button)f.GetType().BaseType.GetField("cancel", Any).GetValue(f)).PerformClick();
+            };
+            press.Start();
+            Assembly.LoadFrom(args[0]).EntryPoint.Invoke(null, new object[] { new[] { "/uninstall", "/from=" + args[1] } });
+            return;
+        }
         if (args.Length > 2)
         {
             Form u = (Form)Activator.CreateInstance(Assembly.LoadFrom(args[0]).GetType("DMAIProSetup.UninstallWindow"), Any, null, new object[] { args[1] }, null);

@@ -103,5 +103,12 @@ setup /S /D="$work/win" /noopen; mkdir -p "$work/win/data"; echo x > "$work/win/
 (cd "$work/kit" && timeout 60 xvfb-run -a mono WizardRun.exe Setup.exe "$work/win" uninstall)
 check "uninstall window: Uninstall removes the program and keeps the data" '[ -f "$work/win/data/msg" ] && [ ! -e "$work/win/app.bin" ]'
 
+# stubs/windows/cmd.exe does the final delete that Setup hands to cmd.exe, about three seconds after it ends.
+setup /S /D="$work/back" /noopen; cp "$work/kit/WizardRun.exe" "$work/copy.exe"
+(cd "$work" && PATH="$top/stubs/windows:$PATH" timeout 60 xvfb-run -a mono copy.exe "$work/back/Uninstall.exe" "$work/back" cancel)
+for i in $(seq 50); do [ -e "$work/copy.exe" ] || break; sleep 0.2; done
+check "uninstall window: Cancel removes nothing and keeps Uninstall.exe; only the TEMP copy goes" \
+  '[ ! -e "$work/copy.exe" ] && [ -f "$work/back/Uninstall.exe" ] && [ -f "$work/back/app.bin" ]'
+
 echo "$pass passed, $fail failed"
 [ $fail = 0 ]

@@ -86,15 +86,19 @@ namespace DMAIProSetup
                 else
                 {
                     Application.EnableVisualStyles();
-                    Application.Run(new UninstallWindow(dir));
+                    UninstallWindow w = new UninstallWindow(dir);
+                    Application.Run(w);
+                    if (!w.Removed) rc = 1; // cancelled, or the removal failed
                 }
                 string other = Path.Combine(dir, "Uninstall.exe");
                 // The ping of about three seconds gives this process time to exit and release its
                 // own exe before del runs. The folder is removed as a whole only when data
                 // deletion was asked for or nothing but Uninstall.exe is left, so kept data is
                 // never swept away with it. In windowed mode deldata is only the command-line
-                // flag; the window's checkbox does not change it.
-                string cmd = "/c ping -n 4 127.0.0.1 >nul & del /f /q \"" + SystemInfo.Self + "\" & del /f /q \"" + other + "\"" + (deldata || IsEmptyButUninstaller(dir) ? " & rmdir /s /q \"" + dir + "\"" : "");
+                // flag; the window's checkbox does not change it. Uninstall.exe and the folder go
+                // only when the program was removed (rc 0); after a cancel or a failure they stay,
+                // so the uninstaller can be run again. The TEMP copy goes either way.
+                string cmd = "/c ping -n 4 127.0.0.1 >nul & del /f /q \"" + SystemInfo.Self + "\"" + (rc == 0 ? " & del /f /q \"" + other + "\"" + (deldata || IsEmptyButUninstaller(dir) ? " & rmdir /s /q \"" + dir + "\"" : "") : "");
                 // The working directory is TEMP, so cmd does not hold the install folder open
                 // while it tries to remove it.
                 try { Process.Start(new ProcessStartInfo("cmd.exe", cmd) { CreateNoWindow = true, UseShellExecute = false, WorkingDirectory = Path.GetTempPath() }); } catch { }

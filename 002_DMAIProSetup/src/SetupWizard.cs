@@ -139,7 +139,7 @@ namespace DMAIProSetup
                     Close();
                 }
             };
-            FormClosing += delegate(object s, FormClosingEventArgs e) { if (step == 3 && !ins.Cancel) e.Cancel = true; };
+            FormClosing += delegate(object s, FormClosingEventArgs e) { if (step == 3) e.Cancel = true; }; // the worker still calls on the window
             accept.CheckedChanged += delegate { if (step == 1) next.Enabled = accept.Checked; };
             Go(0);
         }
@@ -364,6 +364,7 @@ namespace DMAIProSetup
                     (need + 2147483648L) / 1e9, free / 1e9), "DMAI Pro Setup", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 next.Enabled = false;
                 cancel.Visible = true;
+                step = 4; // nothing runs any more, so Cancel closes the window
                 return;
             }
             next.Text = jobs.Count == 0 ? "Finish setup" : "Download";

@@ -13,6 +13,8 @@ namespace DMAIProSetup
         readonly CheckBox del = new CheckBox { Text = "Also delete my data (messages, customers, settings, backups and licence) — this cannot be undone", Left = 28, Top = 150, Width = 584, Height = 40, TabStop = false };
         readonly Label typeLbl = new Label { Text = "To delete the data, type DELETE here:", Left = 46, Top = 196, AutoSize = true, Visible = false };
         readonly TextBox typed = new TextBox { Left = 46, Top = 220, Width = 200, Visible = false };
+        /// <summary>Set once the program was removed; Program deletes Uninstall.exe only then.</summary>
+        public bool Removed;
 
         public UninstallWindow(string dir)
             : base("Uninstall DMAI Pro")
@@ -21,6 +23,7 @@ namespace DMAIProSetup
             back.Visible = false;
             next.Text = "Uninstall";
             AcceptButton = cancel; // Enter must press Cancel, never the irreversible Uninstall
+            cancel.Click += delegate { Close(); }; // closes without removing anything
             Shown += delegate { cancel.Focus(); };
             // Clearing the text on every toggle means a DELETE typed earlier does not survive
             // unticking and ticking the box again.
@@ -51,7 +54,7 @@ namespace DMAIProSetup
                 string err = null;
                 // Any failure is shown to the owner as a message instead of ending the process, so
                 // the window still closes normally.
-                try { u.Run(); } catch (Exception ex) { err = ex.Message; }
+                try { u.Run(); Removed = true; } catch (Exception ex) { err = ex.Message; }
                 Cursor = Cursors.Default;
                 MessageBox.Show(this, err == null ? ("DMAI Pro was removed." + (del.Checked ? (backupDir != null ? ("\r\n\r\nYour newest backup was kept in " + backupDir + " (it opens only with your recovery code).") : "") : ("\r\n\r\nYour data is still in " + Path.Combine(dir, "data") + "."))) : ("Uninstall did not finish: " + err), "Uninstall DMAI Pro");
                 Close();
