@@ -4,8 +4,8 @@
 set -u
 top=$(cd "$(dirname "$0")/.." && pwd)
 cd "$top"
-dotnet build 001_DMAIPro -c Release -o out/DMAIPro -nologo -v q || exit 1
-dotnet build 002_DMAIProSetup -c Release -o out/Setup -nologo -v q || exit 1
+dotnet build DMAIPro -c Release -o out/DMAIPro -nologo -v q || exit 1
+dotnet build DMAIProSetup -c Release -o out/Setup -nologo -v q || exit 1
 
 work=$(mktemp -d)
 export HOME=$work/home LANG=C LC_ALL=C MONO_IOMAP=all DMAIPRO_BROWSER_LOG=$work/browser.log
