@@ -523,7 +523,7 @@ namespace DMAIPro
         /// prefs.txt lives in StateDir, so each install keeps its own settings; StateDir must be
         /// set before the first call.
         /// </summary>
-        static string File_ { get { return Path.Combine(App.StateDir, "prefs.txt"); } }
+        static string File { get { return Path.Combine(App.StateDir, "prefs.txt"); } }
 
         /// <summary>
         /// Each line is split at its first =, so values may contain =. A leading byte order mark is
@@ -535,7 +535,7 @@ namespace DMAIPro
             var d = new Dictionary<string, string>();
             try
             {
-                foreach (string ln in System.IO.File.ReadAllLines(File_, Encoding.UTF8))
+                foreach (string ln in System.IO.File.ReadAllLines(File, Encoding.UTF8))
                 {
                     string l = ln.TrimStart('\uFEFF');
                     int eq = l.IndexOf('=');
@@ -561,7 +561,7 @@ namespace DMAIPro
             var d = Read(); d[k] = v;
             var sb = new StringBuilder();
             foreach (var kv in d) sb.Append(kv.Key).Append('=').Append(kv.Value).Append("\r\n");
-            try { System.IO.File.WriteAllText(File_, sb.ToString(), new UTF8Encoding(false)); } catch { }
+            try { System.IO.File.WriteAllText(File, sb.ToString(), new UTF8Encoding(false)); } catch { }
         }
     }
 }
