@@ -302,7 +302,7 @@ namespace DMAIPro
                 HttpWebRequest rq = (HttpWebRequest)WebRequest.Create(PanelUrl + "launch/code");
                 rq.Method = "POST"; rq.Timeout = 5000; rq.Proxy = null; rq.ContentLength = 0;
                 rq.Headers["X-DMAIPro-Launch"] = key;
-                using (var resp = (HttpWebResponse)rq.GetResponse())
+                using (var resp = rq.GetResponse())
                 using (var sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                 {
                     // Only a code of 20 to 100 letters, digits, underscores or hyphens is taken,

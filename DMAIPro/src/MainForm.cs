@@ -310,7 +310,7 @@ namespace DMAIPro
             }
             else if (p[0] == "zoom" && p.Length > 1)
             {
-                zoomPref = p[1] == "auto" ? "auto" : p[1];
+                zoomPref = p[1];
                 ApplyZoom();
             }
             else if (p[0] == "start")

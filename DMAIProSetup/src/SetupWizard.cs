@@ -474,7 +474,7 @@ namespace DMAIProSetup
                 {
                     continue;
                 }
-                string text = c[0] == "I" ? c[1] : ((c.Length > 2 ? c[2] : ""));
+                string text = c[0] == "I" ? c[1] : (c.Length > 2 ? c[2] : "");
                 string level = c[0] == "C" ? c[1] : "info";
                 if (level == "warn" || level == "stop")
                 {
@@ -494,8 +494,7 @@ namespace DMAIProSetup
                 if (link.StartsWith("https://"))
                 {
                     LinkLabel ll = new LinkLabel { Text = lang == "en" ? "Open the official page" : (lang == "fa" ? "باز کردن صفحه\u200Cی رسمی" : "فتح الصفحة الرسمية"), AutoSize = true, Margin = new Padding(0, 0, 0, 12) };
-                    string u = link;
-                    ll.LinkClicked += delegate { try { Process.Start(u); } catch { } };
+                    ll.LinkClicked += delegate { try { Process.Start(link); } catch { } };
                     if (lang != "en")
                     {
                         ll.RightToLeft = RightToLeft.Yes;
